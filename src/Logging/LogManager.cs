@@ -84,9 +84,9 @@ namespace Calmefen.Common.Logging
             // The appender is looked up by the logger's own name, matching how GetNewLogger names
             // its appender; loggers built elsewhere are left unchanged.
             var appender = logger.GetAppender(logger.Name);
-            if (appender is log4net.Appender.RollingFileAppender)
+            if (appender is RollingFileAppender)
             {
-                ((log4net.Appender.RollingFileAppender)appender).MaxDaysRollBackups = days;
+                ((RollingFileAppender)appender).MaxDaysRollBackups = days;
             }
         }
 
