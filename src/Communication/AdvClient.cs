@@ -167,7 +167,6 @@ namespace Calmefen.Common.Communication
 
                         NetworkStream ns = m_TcpClient.GetStream();
                         ns.ReadTimeout = -1;
-                        m_TcpClient.ReceiveBufferSize = HeaderLength;
                         int headerReadedLength = ns.Read(buf, 0, HeaderLength);
                         if (!m_TcpClient.Connected || headerReadedLength < HeaderLength)
                         {
@@ -211,7 +210,6 @@ namespace Calmefen.Common.Communication
                     return null;
                 }
 
-                client.ReceiveBufferSize = length - pos;
                 int bodyReadedLength = ns.Read(buf, pos, length - pos);
                 if (!client.Connected || bodyReadedLength < 1)
                 {

@@ -223,7 +223,6 @@ namespace Calmefen.Common.Communication
 
                         // Each header read asks for exactly HeaderLength bytes, so one read does
                         // not run into the following body.
-                        client.ReceiveBufferSize = HeaderLength;
                         var stream = client.GetStream();
                         stream.ReadTimeout = System.Threading.Timeout.Infinite;
                         stream.BeginRead(o.Buffer, 0, HeaderLength, new AsyncCallback(readHeaderCallback), o);
@@ -273,7 +272,6 @@ namespace Calmefen.Common.Communication
 
                 if (UseSyncMode == false)
                 {
-                    o.Client.ReceiveBufferSize = HeaderLength;
                     stream.ReadTimeout = System.Threading.Timeout.Infinite;
                     stream.BeginRead(o.Buffer, 0, HeaderLength, new AsyncCallback(readHeaderCallback), o);
                 }
@@ -313,7 +311,6 @@ namespace Calmefen.Common.Communication
                     }
                 }
 
-                client.ReceiveBufferSize = length - read;
                 var len = stream.Read(buf, read, length - read);
                 if (client.Connected == false || len < 1)
                 {

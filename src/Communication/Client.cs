@@ -157,7 +157,6 @@ namespace Calmefen.Common.Communication
 					var stream = _TcpClient.GetStream();
 					// The wait for a header is unbounded, while body reads use Timeout instead.
 					stream.ReadTimeout = -1;
-					_TcpClient.ReceiveBufferSize = 4;
 
 					int len = stream.Read(header, 0, 4)	;
 					// A read of 0 to 3 bytes is treated as a lost connection, so a split header is
@@ -228,7 +227,6 @@ namespace Calmefen.Common.Communication
 						Array.Resize(ref buffer, (int)Math.Min((long)length, (long)buffer.Length * 2));
 					}
 
-					client.ReceiveBufferSize = length - totalLen;
 					int tmpLen = stream.Read(buffer, totalLen, buffer.Length - totalLen);
 
 					if (!client.Connected || tmpLen < 1)

@@ -245,8 +245,6 @@ namespace Calmefen.Common.Communication
 
                     // Header reads ask for exactly 4 bytes; the buffer is 10 bytes, so a read can
                     // never run past it.
-                    client.ReceiveBufferSize = headerLength;
-
                     NetworkStream stream = client.GetStream();
                     stream.ReadTimeout = -1;
                     stream.BeginRead(
@@ -304,8 +302,6 @@ namespace Calmefen.Common.Communication
                 // The body is read synchronously on the callback thread before the next header
                 // read is posted, which keeps frames in order per client.
                 readBody(state.Client, dataLength);
-
-                state.Client.ReceiveBufferSize = 4;
 
                 stream.ReadTimeout = -1;
                 stream.BeginRead(
@@ -365,7 +361,6 @@ namespace Calmefen.Common.Communication
                     if (offset == body.Length)
                         Array.Resize(ref body, (int)Math.Min((long)length, (long)body.Length * 2));
 
-                    client.ReceiveBufferSize = body.Length - offset;
                     int count = stream.Read(body, offset, body.Length - offset);
 
                     if (!client.Connected || count < 1)

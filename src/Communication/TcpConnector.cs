@@ -23,11 +23,10 @@ namespace Calmefen.Common.Communication
         public int MaxConnection { get; set; }
         public int MaxDataLength { get; set; }
         /// <summary>
-        /// _IsConnected is never assigned here, so this always reads false.
+        /// The connector's live state; false before Open.
         /// </summary>
-        public bool IsConnected { get { return _IsConnected; } }
+        public bool IsConnected { get { return _connector != null && _connector.IsConnected; } }
 
-        bool _IsConnected;
         ITcpConnector _connector;
 
         public TcpConnector()
