@@ -68,8 +68,7 @@ namespace Calmefen.Common.Communication
 
         public bool SendData(byte[] data)
         {
-            // Writes the bytes as given; no length header is added, so the caller must supply the
-            // 4-byte length prefix the reader expects.
+            // The 4-byte length header is written before the bytes, as the reader expects.
             return _SendData(data, data.Length);
         }
 
@@ -82,7 +81,8 @@ namespace Calmefen.Common.Communication
                 try
                 {
                     Stream stream = m_PipeStream;
-                    stream.WriteTimeout = Timeout;
+                    if (stream.CanTimeout) stream.WriteTimeout = Timeout;
+                    stream.Write(BitConverter.GetBytes(length), 0, 4);
                     stream.Write(data, 0, length);
 
                     result = true;
@@ -143,7 +143,7 @@ namespace Calmefen.Common.Communication
                 try
                 {
                     Stream stream = m_PipeStream;
-                    stream.ReadTimeout = -1;
+                    if (stream.CanTimeout) stream.ReadTimeout = -1;
                     // A short read of the header, including 0 at end of stream, is treated as a
                     // disconnect, so a header split across reads also drops the link.
                     int count = stream.Read(data, 0, 4);
@@ -183,7 +183,7 @@ namespace Calmefen.Common.Communication
             // not allocate memory before its bytes arrive.
             byte[] data = new byte[Math.Min(length, 65536)];
 
-            stream.ReadTimeout = timeout;
+            if (stream.CanTimeout) stream.ReadTimeout = timeout;
 
             int tick = Environment.TickCount;
             while (length > offset)

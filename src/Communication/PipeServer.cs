@@ -111,7 +111,7 @@ namespace Calmefen.Common.Communication
             bool result = false;
             try
             {
-                client.WriteTimeout = Timeout;
+                if (client.CanTimeout) client.WriteTimeout = Timeout;
 
                 // The header uses BitConverter in machine byte order, the same order
                 // readHeaderCallback uses to decode it.
@@ -170,7 +170,7 @@ namespace Calmefen.Common.Communication
                     ns.Buffer = new byte[4];
                     ns.Stream = client;
 
-                    client.ReadTimeout = System.Threading.Timeout.Infinite;
+                    if (client.CanTimeout) client.ReadTimeout = System.Threading.Timeout.Infinite;
                     // Reading continues asynchronously so this loop can go back to waiting for the
                     // next client.
                     client.BeginRead(ns.Buffer, 0, 4, readHeaderCallback, ns);
@@ -213,7 +213,7 @@ namespace Calmefen.Common.Communication
                 // issued only afterwards, so a client's messages are handled in order.
                 readBody(ns.Stream, readLength);
 
-                stream.ReadTimeout = System.Threading.Timeout.Infinite;
+                if (stream.CanTimeout) stream.ReadTimeout = System.Threading.Timeout.Infinite;
                 stream.BeginRead(ns.Buffer, 0, 4, readHeaderCallback, ns);
             }
             catch (ObjectDisposedException) { }
@@ -233,7 +233,7 @@ namespace Calmefen.Common.Communication
         {
             int index = 0;
             byte[] data = new byte[length];
-            stream.ReadTimeout = timeout;
+            if (stream.CanTimeout) stream.ReadTimeout = timeout;
 
             int startTime = Environment.TickCount;
             while (length > index)
