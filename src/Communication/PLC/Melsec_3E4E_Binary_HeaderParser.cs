@@ -49,8 +49,8 @@ namespace Calmefen.Common.Communication.PLC
                     headerData = null;
                     return 0;
                 }
-                // Bytes 2–5 of a 4E header are skipped here, so the serial number is never filled
-                // in when parsing.
+                // Bytes 2–3 hold the serial number; bytes 4–5 are not used.
+                header.SerialNo = BitConverter.ToUInt16(message, 2);
                 header.NetworkNo = message[6];
                 header.PCNo = message[7];
                 header.DestModuleIONo = BitConverter.ToUInt16(message, 8);
