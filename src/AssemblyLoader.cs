@@ -40,20 +40,25 @@ namespace Calmefen.Common
             AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve += resolver;
 
             var result = new List<string>();
-            var reflectionOnlyAssembly = Assembly.ReflectionOnlyLoadFrom(assemblyPath);
-            // GetTypes throws if a dependency cannot be resolved; the handler then stays attached
-            // because this method has no finally block.
-            foreach (Type currentType in reflectionOnlyAssembly.GetTypes())
+            try
             {
-                foreach (var methodInfo in currentType.GetMethods())
+                var reflectionOnlyAssembly = Assembly.ReflectionOnlyLoadFrom(assemblyPath);
+                // GetTypes throws if a dependency cannot be resolved; the finally block still
+                // detaches the handler.
+                foreach (Type currentType in reflectionOnlyAssembly.GetTypes())
                 {
-                    // Public methods only, including inherited and overloaded ones, so names may
-                    // repeat.
-                    result.Add(methodInfo.Name);
+                    foreach (var methodInfo in currentType.GetMethods())
+                    {
+                        // Public methods only, including inherited and overloaded ones, so names may
+                        // repeat.
+                        result.Add(methodInfo.Name);
+                    }
                 }
             }
-
-            AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve -= resolver;
+            finally
+            {
+                AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve -= resolver;
+            }
             return result;
         }
 
@@ -61,9 +66,11 @@ namespace Calmefen.Common
         {
             var directory = new DirectoryInfo(Path.GetDirectoryName(assemblyPath));
             ResolveEventHandler resolver = (s, e) => OnReflectionOnlyResolve(e, directory);
-            AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve += resolver;
-
+            // Loaded before the handler is attached, so a load that throws leaves no handler
+            // behind; dependencies are resolved later, by GetTypes.
             var reflectionOnlyAssembly = Assembly.ReflectionOnlyLoadFrom(assemblyPath);
+
+            AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve += resolver;
 
             try
             {
@@ -113,9 +120,10 @@ namespace Calmefen.Common
 
                         foreach (var prop in type.GetProperties())
                         {
-                            // Produces "Name=Value" entries; a null property value throws and the
-                            // whole call returns an empty array.
-                            result.Add(prop.Name + "=" + prop.GetValue(obj, null).ToString());
+                            // Produces "Name=Value" entries, "Name=" for a null value; indexed
+                            // properties have no single value and are left out.
+                            if (prop.GetIndexParameters().Length > 0) continue;
+                            result.Add(prop.Name + "=" + prop.GetValue(obj, null));
                         }
 
                         return result.ToArray();

@@ -82,6 +82,12 @@ namespace Calmefen.Common
             }
         }
 
+        // Single characters, such as the newline that WriteLine writes, take the same way as text.
+        public override void Write(char value)
+        {
+            Write(value.ToString());
+        }
+
         public override Encoding Encoding
         {
             get { return Encoding.Unicode; }

@@ -17,7 +17,7 @@ namespace Calmefen.Common
         [DllImport("kernel32")]
         private static extern int GetPrivateProfileString(string section, string key, string def, StringBuilder retVal, int size, string filePath);
         [DllImport("kernel32")]
-        private static extern long WritePrivateProfileString(string section, string key, string val, string filePath);
+        private static extern int WritePrivateProfileString(string section, string key, string val, string filePath);
         [DllImport("kernel32.dll")]
         private static extern int GetPrivateProfileSection(string section, Byte[] lpszReturnBuffer, int nSize, string lpFileName);
 

@@ -10,8 +10,14 @@ namespace Calmefen.Common
         {
             Stream stream = File.Open(path, FileMode.Create, FileAccess.ReadWrite);
             BinaryFormatter formatter = new BinaryFormatter();  //二进制格式器
-            formatter.Serialize(stream, obj);   //将对象序例化放入文件中
-            stream.Close();
+            try
+            {
+                formatter.Serialize(stream, obj);   //将对象序例化放入文件中
+            }
+            finally
+            {
+                stream.Close();
+            }
             stream = null;
             formatter = null;
         }
@@ -24,8 +30,15 @@ namespace Calmefen.Common
             }
             Stream stream = File.Open(path, FileMode.Open, FileAccess.Read);
             BinaryFormatter formatter = new BinaryFormatter();
-            object result = formatter.Deserialize(stream);
-            stream.Close();
+            object result;
+            try
+            {
+                result = formatter.Deserialize(stream);
+            }
+            finally
+            {
+                stream.Close();
+            }
             stream = null;
             formatter = null;
             return result;

@@ -142,7 +142,7 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     return (int)n;
 }
 
-long WritePrivateProfileString(const char *section, const char *key, const char *value, const char *path)
+int WritePrivateProfileString(const char *section, const char *key, const char *value, const char *path)
 {
     long len = 0;
     char *data = read_file(path, &len);

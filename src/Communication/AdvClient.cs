@@ -168,6 +168,12 @@ namespace Calmefen.Common.Communication
                         NetworkStream ns = m_TcpClient.GetStream();
                         ns.ReadTimeout = -1;
                         int headerReadedLength = ns.Read(buf, 0, HeaderLength);
+                        // A header split across segments is completed by further reads.
+                        int readLength;
+                        while (headerReadedLength > 0 && headerReadedLength < HeaderLength && (readLength = ns.Read(buf, headerReadedLength, HeaderLength - headerReadedLength)) > 0)
+                        {
+                            headerReadedLength += readLength;
+                        }
                         if (!m_TcpClient.Connected || headerReadedLength < HeaderLength)
                         {
                             processDisconnect();
@@ -207,6 +213,7 @@ namespace Calmefen.Common.Communication
                 if (timeout != System.Threading.Timeout.Infinite && Environment.TickCount - startTick > timeout)
                 {
                     raiseLogEvent("ERROR: Receive timeout occurred");
+                    processDisconnect();
                     return null;
                 }
 
@@ -229,6 +236,7 @@ namespace Calmefen.Common.Communication
                 if (length > MaxDataLength)
                 {
                     raiseLogEvent("ERROR: " + string.Format("This received data is over length limit. Len={0}", length));
+                    processDisconnect();
                     return;
                 }
                 object body;

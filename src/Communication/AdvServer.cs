@@ -27,8 +27,8 @@ namespace Calmefen.Common.Communication
         public int MaxClient { get; set; }
         public bool IsConnected { get; private set; }
         /// <summary>
-        /// Bodies longer than this are skipped with a log entry; the default is 500 * 1024 * 1024 =
-        /// 524,288,000 bytes.
+        /// A client that announces a longer body is logged and disconnected; the default is
+        /// 500 * 1024 * 1024 = 524,288,000 bytes.
         /// </summary>
         public int MaxDataLength { get; set; }
 
@@ -118,8 +118,7 @@ namespace Calmefen.Common.Communication
                 // if at least one send succeeded.
                 Parallel.ForEach(m_ClientList, (client) =>
                 {
-                    // The |= on a shared local from parallel threads is not atomic.
-                    result |= _SendData(client, data, data.Length);
+                    if (_SendData(client, data, data.Length)) result = true;
                 });
             }
             return result;
@@ -208,10 +207,11 @@ namespace Calmefen.Common.Communication
                     {
                         if (Connected != null)
                         {
-                            // BeginInvoke runs the handler on the thread pool, so a slow handler
-                            // does not delay accepting the next client; it only works when exactly
-                            // one handler is subscribed.
-                            Connected.BeginInvoke(this, client, client.Client.RemoteEndPoint.ToString(), null, null);
+                            // BeginInvoke runs each handler on the thread pool, so a slow handler
+                            // does not delay accepting the next client; it takes one handler at a
+                            // time.
+                            foreach (ConnectionChangedHandler handler in Connected.GetInvocationList())
+                                handler.BeginInvoke(this, client, client.Client.RemoteEndPoint.ToString(), null, null);
                         }
                     }
                     catch { }
@@ -249,8 +249,13 @@ namespace Calmefen.Common.Communication
                 o = (AsyncIOObject)ar.AsyncState;
                 stream = o.Client.GetStream();
                 int headerLen = stream.EndRead(ar);
-                // A short read, including 0 at end of stream, is treated as a disconnect and is
-                // not retried.
+                // A header split across segments is completed by blocking reads; a read of 0 at
+                // end of stream is treated as a disconnect.
+                int len;
+                while (headerLen > 0 && headerLen < HeaderLength && (len = stream.Read(o.Buffer, headerLen, HeaderLength - headerLen)) > 0)
+                {
+                    headerLen += len;
+                }
                 if (o.Client.Connected == false || headerLen < HeaderLength)
                 {
                     processDisconnect(o.Client);
@@ -307,6 +312,7 @@ namespace Calmefen.Common.Communication
                     if (Environment.TickCount - tick > timeout)
                     {
                         raiseLogEvent(string.Format("ERROR: [{0}] Receive timeout occurred", client.Client.RemoteEndPoint.ToString()));
+                        processDisconnect(client);
                         return null;
                     }
                 }
@@ -330,6 +336,7 @@ namespace Calmefen.Common.Communication
                 if (length > MaxDataLength)
                 {
                     raiseLogEvent(string.Format("ERROR: [{0}] This received data is over length limit. Len={1}", client.Client.RemoteEndPoint.ToString(), length));
+                    processDisconnect(client);
                     return;
                 }
 
@@ -423,7 +430,7 @@ namespace Calmefen.Common.Communication
             try
             {
                 // Only clients that are still connected get a Disconnected event; all clients are
-                // dropped from the list.
+                // closed and dropped from the list.
                 lock (m_ClientList)
                 {
                     foreach (var client in m_ClientList)
@@ -439,6 +446,10 @@ namespace Calmefen.Common.Communication
                                 client.Close();
                             }
                             catch { }
+                        }
+                        else
+                        {
+                            client.Close();
                         }
                     }
                     m_ClientList.Clear();

@@ -159,8 +159,11 @@ namespace Calmefen.Common.Communication
 					stream.ReadTimeout = -1;
 
 					int len = stream.Read(header, 0, 4)	;
-					// A read of 0 to 3 bytes is treated as a lost connection, so a split header is
-					// never reassembled.
+					// A header split across segments is completed by further reads; a read of 0
+					// bytes is a lost connection.
+					int tmpLen;
+					while (len > 0 && len < 4 && (tmpLen = stream.Read(header, len, 4 - len)) > 0)
+						len += tmpLen;
 					if (!_TcpClient.Connected || len < 4)
 					{
 						processDisconnect();
@@ -199,7 +202,8 @@ namespace Calmefen.Common.Communication
 				if (length > MaxDataLength)
 				{
 					raiseLogEvent(String.Format("ERROR: This received data is over length limit. Len={0}", length));
-					// An oversized message is only logged, and its body bytes stay in the stream.
+					// Its body is not read, so the connection is dropped as for a negative length.
+					processDisconnect();
 					return;
 				}
 
@@ -217,6 +221,7 @@ namespace Calmefen.Common.Communication
 					if (Environment.TickCount - tickCount > Timeout)
 					{
 						raiseLogEvent(String.Format("ERROR: Receive timeout occurred"));
+						processDisconnect();
 						return;
 					}
 

@@ -184,16 +184,15 @@ namespace Calmefen.Common.Communication
             int dataRead = 0;
 
             FileStream fs = fi.OpenRead();
-            Stream rs;
             try
             {
-                rs = ftpWebRequest.GetRequestStream();
-                while ((dataRead = fs.Read(contents, 0, buffSize)) > 0)
+                using (Stream rs = ftpWebRequest.GetRequestStream())
                 {
-                    rs.Write(contents, 0, dataRead);
+                    while ((dataRead = fs.Read(contents, 0, buffSize)) > 0)
+                    {
+                        rs.Write(contents, 0, dataRead);
+                    }
                 }
-                fs.Close();
-                rs.Close();
 
                 return true;
             }
@@ -207,6 +206,10 @@ namespace Calmefen.Common.Communication
                 string s = "Upload error, URI=" + uri + ", " + ex.ToString();
                 errMsg = (errMsg.Length > 0) ? (errMsg + Environment.NewLine + s) : s;
                 return false;
+            }
+            finally
+            {
+                fs.Close();
             }
         }
 
@@ -367,7 +370,7 @@ namespace Calmefen.Common.Communication
                 {
                     if (!line.StartsWith("d") && line.IndexOf("<DIR>") <= -1) //add filter
                     {
-                        string[] ll = line.Split(new char[] { ' ' });
+                        string[] ll = line.Split(new char[] { ' ' }, line.Length > 0 && char.IsDigit(line[0]) ? 4 : 9, StringSplitOptions.RemoveEmptyEntries);
                         files.Add(ll[ll.Length - 1]);
                     }
                 }
@@ -411,7 +414,7 @@ namespace Calmefen.Common.Communication
                 {
                     if (line.StartsWith("d") || line.IndexOf("<DIR>") > -1) //add filter
                     {
-                        string[] ll = line.Split(new char[] { ' ' });
+                        string[] ll = line.Split(new char[] { ' ' }, line.Length > 0 && char.IsDigit(line[0]) ? 4 : 9, StringSplitOptions.RemoveEmptyEntries);
                         dirs.Add(ll[ll.Length - 1]);
                     }
                 }
@@ -454,7 +457,7 @@ namespace Calmefen.Common.Communication
                 string line = null;
                 while ((line = streamReader.ReadLine()) != null)
                 {
-                    string[] ll = line.Split(new char[] { ' ' });
+                    string[] ll = line.Split(new char[] { ' ' }, line.Length > 0 && char.IsDigit(line[0]) ? 4 : 9, StringSplitOptions.RemoveEmptyEntries);
                     if (line.StartsWith("d") || line.IndexOf("<DIR>") > -1) //add filter
                     {
                         directoryList.Add(ll[ll.Length - 1]);
@@ -535,26 +538,26 @@ namespace Calmefen.Common.Communication
                 ftpWebRequest.UseBinary = true;
                 ftpWebRequest.UsePassive = m_UsePassive;
                 ftpWebRequest.KeepAlive = false;
-                FtpWebResponse ftpResponse = (FtpWebResponse)ftpWebRequest.GetResponse();
-                Stream responseStream = ftpResponse.GetResponseStream();
-
-                const int BufferSize = 1024000;
-                int readCount = 0;
-                byte[] buffer = new byte[BufferSize];
-
-                if (!Directory.Exists(localFile.DirectoryName))
+                using (FtpWebResponse ftpResponse = (FtpWebResponse)ftpWebRequest.GetResponse())
+                using (Stream responseStream = ftpResponse.GetResponseStream())
                 {
-                    Directory.CreateDirectory(localFile.DirectoryName);
-                }
+                    const int BufferSize = 1024000;
+                    int readCount = 0;
+                    byte[] buffer = new byte[BufferSize];
 
-                FileStream fs = new FileStream(localFile.FullName, FileMode.Create);
-                while ((readCount = responseStream.Read(buffer, 0, BufferSize)) > 0)
-                {
-                    fs.Write(buffer, 0, readCount);
+                    if (!Directory.Exists(localFile.DirectoryName))
+                    {
+                        Directory.CreateDirectory(localFile.DirectoryName);
+                    }
+
+                    using (FileStream fs = new FileStream(localFile.FullName, FileMode.Create))
+                    {
+                        while ((readCount = responseStream.Read(buffer, 0, BufferSize)) > 0)
+                        {
+                            fs.Write(buffer, 0, readCount);
+                        }
+                    }
                 }
-                responseStream.Close();
-                fs.Close();
-                ftpResponse.Close();
 
                 return true;
             }

@@ -192,6 +192,7 @@ namespace Calmefen.Common.Communication
                 if (timeout != System.Threading.Timeout.Infinite && (Environment.TickCount - tick) > timeout)
                 {
                     raiseLogEvent("ERROR: Receive timeout occurred");
+                    processDisconnect();
                     return null;
                 }
 
@@ -216,11 +217,12 @@ namespace Calmefen.Common.Communication
         {
             try
             {
-                // Negative or oversized lengths are logged and skipped without reading the body,
-                // so the stream is no longer aligned on a frame boundary.
+                // Negative or oversized lengths are logged and, as the body is not read, the
+                // connection is dropped.
                 if (length < 0 || length > MaxDataLength)
                 {
                     raiseLogEvent(string.Format("ERROR: This received data is over length limit. Len={0}", length));
+                    processDisconnect();
                     return;
                 }
 

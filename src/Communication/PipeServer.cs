@@ -56,8 +56,7 @@ namespace Calmefen.Common.Communication
             {
                 // Streams are closed here before processDisconnectAll runs, so Disconnected
                 // handlers then receive streams that are already closed.
-                m_PipeStreamList.ForEach(t => { t.Close(); });
-                m_PipeStreamList.Clear();
+                lock (m_PipeStreamList) m_PipeStreamList.ForEach(t => { t.Close(); });
             }
 
             processDisconnectAll();
@@ -75,8 +74,7 @@ namespace Calmefen.Common.Communication
 
             if (m_PipeStreamList != null)
             {
-                m_PipeStreamList.ForEach(t => { t.Close(); });
-                m_PipeStreamList.Clear();
+                lock (m_PipeStreamList) m_PipeStreamList.ForEach(t => { t.Close(); });
             }
 
             processDisconnectAll();
@@ -94,7 +92,7 @@ namespace Calmefen.Common.Communication
                 // at least one write succeeded.
                 Parallel.ForEach(m_PipeStreamList, client =>
                 {
-                    result |= _SendData(client, data, data.Length);
+                    if (_SendData(client, data, data.Length)) result = true;
                 });
             }
 
@@ -226,8 +224,8 @@ namespace Calmefen.Common.Communication
         }
 
         /// <summary>
-        /// Loops until length bytes arrive. It returns null on timeout or end of stream, and on end
-        /// of stream it disconnects the client as well.
+        /// Loops until length bytes arrive. It returns null on timeout or end of stream, and then
+        /// disconnects the client as well.
         /// </summary>
         private byte[] _readData(Stream stream, int length, int timeout)
         {
@@ -243,6 +241,7 @@ namespace Calmefen.Common.Communication
                 if (timeout != System.Threading.Timeout.Infinite && Environment.TickCount - startTime > timeout)
                 {
                     raiseLogEvent(string.Format("ERROR: [{0}] Receive timeout occurred", stream.ToString()));
+                    processDisconnect(stream);
                     return null;
                 }
 
@@ -262,11 +261,12 @@ namespace Calmefen.Common.Communication
         {
             try
             {
-                // A negative or oversized length is logged and its body is skipped unread, so the
-                // next header read starts in the middle of that body.
+                // A negative or oversized length is logged and, as its body is not read, the client
+                // is disconnected.
                 if (length < 0 || length > MaxDataLength)
                 {
                     raiseLogEvent(string.Format("ERROR: [{0}] This received data is over length limit. Len={1}", stream.ToString(), length));
+                    processDisconnect(stream);
                     return;
                 }
                 byte[] data = _readData(stream, length, Timeout);

@@ -127,15 +127,14 @@ namespace Calmefen.Common.Communication
         {
             bool result = false;
 
-            // The lock keeps accept and disconnect from changing the list during the broadcast.
-            // The unsynchronized |= on result, together with _Send queuing disconnects, is why
-            // removal happens outside this lock.
+            // The lock keeps accept and disconnect from changing the list during the broadcast,
+            // which is why _Send queues disconnects to run outside this lock.
             lock (_ClientList)
             {
                 Parallel.ForEach(_ClientList, client =>
                 {
                     // Returns true if at least one client accepted the frame.
-                    result |= _Send(client, data, data.Length);
+                    if (_Send(client, data, data.Length)) result = true;
                 });
             }
 
@@ -144,10 +143,14 @@ namespace Calmefen.Common.Communication
 
         public bool Send(string destAddress, byte[] data)
         {
-            if (!_ClientAddressList.ContainsKey(destAddress))
-                return false;
+            // The lock keeps accept and disconnect from changing the dictionary during the lookup.
+            lock (_ClientList)
+            {
+                if (!_ClientAddressList.ContainsKey(destAddress))
+                    return false;
 
-            return _Send(_ClientAddressList[destAddress], data, data.Length);
+                return _Send(_ClientAddressList[destAddress], data, data.Length);
+            }
         }
 
         private bool _Send(object clientObj, byte[] data, int length)
@@ -283,8 +286,11 @@ namespace Calmefen.Common.Communication
                 stream = state.Client.GetStream();
                 int length = stream.EndRead(ar);
 
-                // A zero read means the peer closed; any partial header is also treated as a
-                // disconnect.
+                // A header split across segments is completed by blocking reads; a zero read
+                // means the peer closed.
+                int count;
+                while (length > 0 && length < 4 && (count = stream.Read(state.Buffer, length, 4 - length)) > 0)
+                    length += count;
                 if (!state.Client.Connected || length < 4)
                 {
                     processDisconnect(state.Client);
@@ -336,6 +342,7 @@ namespace Calmefen.Common.Communication
                     raiseLogEvent(string.Format("ERROR: [{0}] This received data is over length limit. Len={1}"
                         , client.Client.RemoteEndPoint.ToString()
                         , length));
+                    processDisconnect(client);
                     return;
                 }
 
@@ -355,6 +362,7 @@ namespace Calmefen.Common.Communication
                     {
                         raiseLogEvent(string.Format("ERROR: [{0}] Receive timeout occurred"
                             , client.Client.RemoteEndPoint.ToString()));
+                        processDisconnect(client);
                         return;
                     }
 
@@ -438,7 +446,7 @@ namespace Calmefen.Common.Communication
             try
             {
                 // The flag is cleared before the loop, and only clients still Connected raise
-                // Disconnected.
+                // Disconnected; all clients are closed.
                 _IsConnected = false;
 
                 lock (_ClientList)
@@ -456,6 +464,8 @@ namespace Calmefen.Common.Communication
                             }
                             catch { }
                         }
+                        else
+                            client.Close();
                     }
 
                     _ClientList.Clear();

@@ -45,9 +45,10 @@ namespace Calmefen.Common.Communication
         public void Open()
         {
             //建立連線
+            // Each call makes a new connector after closing the previous one.
+            Close();
             if (Mode == eConnectionMode.Client)
             {
-                // Each call makes a new connector without closing the previous one.
                 _connector = new Client();
             }
             else

@@ -33,6 +33,9 @@ namespace Calmefen.Common.Logging
         {
             MaxDays = 30;
             IsHourly = true;
+            // The loggers are made here, before DirectoryName can be set, so they go under "Log"
+            // beside the application.
+            DirectoryName = "Log";
             m_LoggerList = new Dictionary<object, log4net.ILog>();
             foreach (var c in categoryList)
             {

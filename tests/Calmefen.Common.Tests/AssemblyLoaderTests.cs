@@ -18,6 +18,8 @@ namespace Calmefen.Common.Tests
                       public SampleDriver() { Rate = 9600; }
                       public string Port { get { return ""COM3""; } }
                       public int Rate { get; set; }
+                      public string Note { get; set; }
+                      public int this[int index] { get { return index; } }
                       public void OpenPort(string host, int portNo) { }
                       public void Write(int value) { }
                       public void Write(string text) { }
@@ -51,7 +53,7 @@ namespace Calmefen.Common.Tests
         {
             var parameters = new AssemblyLoader().GetDriverParameterList(driverPath.Value);
 
-            Assert.Equal(new[] { "Port=COM3", "Rate=9600" }, parameters.OrderBy(p => p));
+            Assert.Equal(new[] { "Note=", "Port=COM3", "Rate=9600" }, parameters.OrderBy(p => p));
         }
 
         [Fact]

@@ -32,8 +32,10 @@ namespace Calmefen.Common.Tests
             linker.UpdateOn = true;
             Console.Write("shown");
             Console.Write(" again");
+            Console.WriteLine();
+            Console.Write('!');
 
-            Assert.Equal("shown again", box.Text);
+            Assert.Equal("shown again" + Environment.NewLine + "!", box.Text);
         }
 
         [Fact]

@@ -73,14 +73,14 @@ namespace Calmefen.Common.Tests
         {
             var remote = RemoteDir();
             File.WriteAllText(Path.Combine(server.Root, remote, "a.txt"), "alpha");
-            File.WriteAllText(Path.Combine(server.Root, remote, "b.txt"), "beta");
+            File.WriteAllText(Path.Combine(server.Root, remote, "b c.txt"), "beta");
             var local = Path.Combine(TestUtil.TempDir(), "new");
             var progress = new List<int>();
 
             Assert.True(ftp.DownloadFiles(remote, local, out string errMsg, progress.Add), errMsg);
 
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(local, "a.txt")));
-            Assert.Equal("beta", File.ReadAllText(Path.Combine(local, "b.txt")));
+            Assert.Equal("beta", File.ReadAllText(Path.Combine(local, "b c.txt")));
             Assert.Equal(new[] { 50, 100 }, progress);
         }
 
@@ -89,9 +89,9 @@ namespace Calmefen.Common.Tests
         {
             var remote = RemoteDir();
             File.WriteAllText(Path.Combine(server.Root, remote, "single.txt"), "x");
-            Directory.CreateDirectory(Path.Combine(server.Root, remote, "tree", "sub"));
+            Directory.CreateDirectory(Path.Combine(server.Root, remote, "tree", "sub dir"));
             File.WriteAllText(Path.Combine(server.Root, remote, "tree", "top.txt"), "t");
-            File.WriteAllText(Path.Combine(server.Root, remote, "tree", "sub", "inner.txt"), "i");
+            File.WriteAllText(Path.Combine(server.Root, remote, "tree", "sub dir", "in ner.txt"), "i");
 
             Assert.True(ftp.DeleteFile(remote + "/single.txt", out string errMsg), errMsg);
             Assert.False(File.Exists(Path.Combine(server.Root, remote, "single.txt")));
@@ -106,6 +106,15 @@ namespace Calmefen.Common.Tests
             var missing = Path.Combine(TestUtil.TempDir(), "missing.bin");
             Assert.False(ftp.UploadFile(missing, "x", out string errMsg));
             Assert.Contains(missing, errMsg);
+
+            // The server refuses to store a file over a folder; the local file is closed again.
+            var refused = Path.Combine(TestUtil.TempDir(), "taken");
+            File.WriteAllText(refused, "r");
+            var remote = RemoteDir();
+            Directory.CreateDirectory(Path.Combine(server.Root, remote, "taken"));
+            Assert.False(ftp.UploadFile(refused, remote, out errMsg));
+            Assert.NotEqual("", errMsg);
+            using (File.Open(refused, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
 
             var local = TestUtil.TempDir();
             Assert.False(ftp.DownloadFiles(RemoteDir(), local, out errMsg));

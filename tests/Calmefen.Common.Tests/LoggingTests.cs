@@ -42,6 +42,25 @@ namespace Calmefen.Common.Tests
         }
 
         [Fact]
+        public void LoggerWithACategoryList_WritesUnderLogBesideTheApplication()
+        {
+            var category = "Listed" + Guid.NewGuid().ToString("N");
+            var dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", category);
+            try
+            {
+                new Logger(new List<object> { category }).Info(category, "listed message");
+
+                var file = Path.Combine(dir, category + "_" + DateTime.Now.ToString("yyyy-MM-dd_HH") + ".Log");
+                TestUtil.WaitUntil(() => File.Exists(file), "the listed category's log file");
+                Assert.Contains("listed message", ReadShared(file));
+            }
+            finally
+            {
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void LogManager_MakesTakenNamesUnique()
         {
             var dir = TestUtil.TempDir();

@@ -36,7 +36,8 @@ namespace Calmefen.Common.Tests
             simulator.Stop();
         }
 
-        Tuple<MelsecHeader, MelsecReplyBody> Request(ushort command, ushort subCommand, byte[] dataBlocks, ushort serialNo = 0)
+        /// <summary>With splitAt, the frame goes out in two writes with a pause between them.</summary>
+        Tuple<MelsecHeader, MelsecReplyBody> Request(ushort command, ushort subCommand, byte[] dataBlocks, ushort serialNo = 0, int splitAt = 0)
         {
             var body = new Melsec_3E4E_Binary_RequestBodyParser().Compose(
                 new MelsecRequestBody { CpuMonitoringTimer = 16, Command = command, SubCommand = subCommand, DataBlocks = dataBlocks });
@@ -44,7 +45,13 @@ namespace Calmefen.Common.Tests
             {
                 FrameType = simulator.FrameType, SerialNo = serialNo, PCNo = 0xFF, DestModuleIONo = 0x03FF, DataLength = (ushort)body.Length
             });
-            Assert.True(client.SendData(header.Concat(body).ToArray()));
+            var frame = header.Concat(body).ToArray();
+            if (splitAt > 0)
+            {
+                Assert.True(client.SendData(frame.Take(splitAt).ToArray()));
+                System.Threading.Thread.Sleep(300);
+            }
+            Assert.True(client.SendData(frame.Skip(splitAt).ToArray()));
             TestUtil.WaitUntil(() => { lock (replies) return replies.Count > 0; }, "reply to 0x" + command.ToString("X4"));
             lock (replies) return replies.Dequeue();
         }
@@ -69,7 +76,7 @@ namespace Calmefen.Common.Tests
             Assert.Equal(0, written.Item2.CompleteCode);
             Assert.Equal(0xD0, written.Item1.SubHeader);
 
-            var read = Request(0x0401, 0, Block("D", 99, 5).Compose());
+            var read = Request(0x0401, 0, Block("D", 99, 5).Compose(), splitAt: 4);
             Assert.Equal(new byte[] { 0, 0, 11, 0, 22, 0, 0xFF, 0xFF, 0, 0 }, read.Item2.DataBlocks);
             Assert.Equal(read.Item2.DataBlocks.Length + 2, read.Item1.DataLength);
         }

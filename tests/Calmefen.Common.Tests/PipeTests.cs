@@ -55,13 +55,15 @@ namespace Calmefen.Common.Tests
         }
 
         [Fact]
-        public void MessageOverMaxDataLength_IsLoggedAndNotDelivered()
+        public void MessageOverMaxDataLength_IsLoggedAndDropsTheClient()
         {
             server.MaxDataLength = 4;
 
-            Assert.True(client.SendData(new byte[] { 1, 2, 3, 4, 5 }));
+            // The server may drop the client before the body is written, so the send's result varies.
+            client.SendData(new byte[8]);
 
-            TestUtil.WaitUntil(() => { lock (serverLogs) return serverLogs.Exists(l => l.Contains("over length limit. Len=5")); }, "length log");
+            TestUtil.WaitUntil(() => { lock (serverLogs) return serverLogs.Exists(l => l.Contains("over length limit. Len=8")); }, "length log");
+            TestUtil.WaitUntil(() => disconnectedStream == serverStream, "server Disconnected");
             lock (serverReceived) Assert.Empty(serverReceived);
         }
     }

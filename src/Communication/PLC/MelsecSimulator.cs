@@ -193,7 +193,12 @@ namespace Calmefen.Common.Communication.PLC
 
                         this.SetDevice(dataBlock);
                     }
-
+                    else
+                    {
+                        // Nothing was written, so an error reply goes back instead of success.
+                        server.SendData(client, this.MakeErrorReply(header, body, 0x0001));
+                        return;
+                    }
 
                     var replyBuffer = this.MakeWriteReply(header);
 
@@ -332,8 +337,8 @@ namespace Calmefen.Common.Communication.PLC
         }
 
         /// <summary>
-        /// Addresses are cast to ushort, so a block running past 65535 wraps to 0; for example
-        /// address 65534 with 3 points writes 65534, 65535 and 0.
+        /// Addresses keep their full 3-byte range, so address 65534 with 3 points writes 65534,
+        /// 65535 and 65536.
         /// </summary>
         public void SetDevice(MelsecDeviceDataBlock dataBlock)
         {
@@ -341,14 +346,14 @@ namespace Calmefen.Common.Communication.PLC
             {
                 for (int i = 0; i < dataBlock.BitDataList.Count; i++)
                 {
-                    _setBitDevice(dataBlock.DeviceCode, (ushort)(dataBlock.Address + i), dataBlock.BitDataList[i]);
+                    _setBitDevice(dataBlock.DeviceCode, (uint)(dataBlock.Address + i), dataBlock.BitDataList[i]);
                 }
             }
             else
             {
                 for (int i = 0; i < dataBlock.WordDataList.Count; i++)
                 {
-                    _setWordDevice(dataBlock.DeviceCode, (ushort)(dataBlock.Address + i), dataBlock.WordDataList[i]);
+                    _setWordDevice(dataBlock.DeviceCode, (uint)(dataBlock.Address + i), dataBlock.WordDataList[i]);
                 }
             }
         }
@@ -373,7 +378,7 @@ namespace Calmefen.Common.Communication.PLC
                 dataBlock.BitDataList = new List<bool>();
                 for (int i = 0; i < points; i++)
                 {
-                    dataBlock.BitDataList.Add(_getBitDevice(dataBlock.DeviceCode, (ushort)(dataBlock.Address + i)));
+                    dataBlock.BitDataList.Add(_getBitDevice(dataBlock.DeviceCode, (uint)(dataBlock.Address + i)));
                 }
             }
             else
@@ -381,7 +386,7 @@ namespace Calmefen.Common.Communication.PLC
                 dataBlock.WordDataList = new List<ushort>();
                 for (int i = 0; i < dataBlock.Points; i++)
                 {
-                    dataBlock.WordDataList.Add(_getWordDevice(dataBlock.DeviceCode, (ushort)(dataBlock.Address + i)));
+                    dataBlock.WordDataList.Add(_getWordDevice(dataBlock.DeviceCode, (uint)(dataBlock.Address + i)));
                 }
             }
 

@@ -90,6 +90,8 @@ namespace Calmefen.Common.Communication.PLC
                 // built.
                 if (Points * 2 > _StringData.Length)
                     _StringData = _StringData.PadRight(Points * 2);
+                else
+                    _StringData = _StringData.Substring(0, Points * 2);
 
                 for (int index = 0; index < Points; index++)
                 {

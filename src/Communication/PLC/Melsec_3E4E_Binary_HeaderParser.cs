@@ -57,6 +57,10 @@ namespace Calmefen.Common.Communication.PLC
                 header.DestModuleStationNo = message[10];
                 header.DataLength = BitConverter.ToUInt16(message, 11);
             }
+            else
+            {
+                headerData = null;
+            }
             return header.DataLength;
         }
 
