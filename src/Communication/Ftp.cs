@@ -345,6 +345,16 @@ namespace Calmefen.Common.Communication
         }
 
         /// <summary>
+        /// Splits a detailed listing line so that its last element is the whole name, spaces
+        /// included: a Unix-style line has 8 fields before the name, a DOS-style line, which
+        /// starts with the date, has 3.
+        /// </summary>
+        private static string[] SplitListingLine(string line)
+        {
+            return line.Split(new char[] { ' ' }, line.Length > 0 && char.IsDigit(line[0]) ? 4 : 9, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        /// <summary>
         /// Gets files list
         /// </summary>
         private List<string> GetFileList(string remotePath, out string errMsg)
@@ -370,7 +380,7 @@ namespace Calmefen.Common.Communication
                 {
                     if (!line.StartsWith("d") && line.IndexOf("<DIR>") <= -1) //add filter
                     {
-                        string[] ll = line.Split(new char[] { ' ' }, line.Length > 0 && char.IsDigit(line[0]) ? 4 : 9, StringSplitOptions.RemoveEmptyEntries);
+                        string[] ll = SplitListingLine(line);
                         files.Add(ll[ll.Length - 1]);
                     }
                 }
@@ -414,7 +424,7 @@ namespace Calmefen.Common.Communication
                 {
                     if (line.StartsWith("d") || line.IndexOf("<DIR>") > -1) //add filter
                     {
-                        string[] ll = line.Split(new char[] { ' ' }, line.Length > 0 && char.IsDigit(line[0]) ? 4 : 9, StringSplitOptions.RemoveEmptyEntries);
+                        string[] ll = SplitListingLine(line);
                         dirs.Add(ll[ll.Length - 1]);
                     }
                 }
@@ -457,7 +467,7 @@ namespace Calmefen.Common.Communication
                 string line = null;
                 while ((line = streamReader.ReadLine()) != null)
                 {
-                    string[] ll = line.Split(new char[] { ' ' }, line.Length > 0 && char.IsDigit(line[0]) ? 4 : 9, StringSplitOptions.RemoveEmptyEntries);
+                    string[] ll = SplitListingLine(line);
                     if (line.StartsWith("d") || line.IndexOf("<DIR>") > -1) //add filter
                     {
                         directoryList.Add(ll[ll.Length - 1]);
