@@ -385,8 +385,8 @@ namespace Calmefen.Common.Communication.PLC
         public void Parse(Byte[] message, bool isWrite = false, int index = 0)
         {
             // Each count is a single byte, so the maximum is 255 blocks.
-            int wordCount = (int)message[index];
-            int bitCount = (int)message[index + 1];
+            int wordCount = message[index];
+            int bitCount = message[index + 1];
 
             int currIdx = index + 2;
             this.WordDeviceList = new List<MelsecDeviceDataBlock>();

@@ -107,7 +107,7 @@ namespace Calmefen.Common.Communication.PLC
                             _WordDataList.Add((ushort)(bytes[0] + bytes[1] * 256));
                     }
                     else
-                        _WordDataList.Add((ushort)0);
+                        _WordDataList.Add(0);
                 }
             }
         }
@@ -149,7 +149,7 @@ namespace Calmefen.Common.Communication.PLC
                     if (index < 2)
                         _WordDataList.Add(BitConverter.ToUInt16(bytes, index * 2));
                     else
-                        _WordDataList.Add((ushort)0);
+                        _WordDataList.Add(0);
                 }
             }
         }
@@ -234,7 +234,7 @@ namespace Calmefen.Common.Communication.PLC
                     if (index < 2)
                         _WordDataList.Add(BitConverter.ToUInt16(bytes, index * 2));
                     else
-                        _WordDataList.Add((ushort)0);
+                        _WordDataList.Add(0);
                 }
             }
         }
@@ -279,7 +279,7 @@ namespace Calmefen.Common.Communication.PLC
                     if (index < 4)
                         _WordDataList.Add(BitConverter.ToUInt16(bytes, index * 2));
                     else
-                        _WordDataList.Add((ushort)0);
+                        _WordDataList.Add(0);
                 }
             }
         }

@@ -78,12 +78,12 @@ namespace Calmefen.Common.Communication.PLC
                 buffer[2] = header.NetworkNo;
                 buffer[3] = header.PCNo;
                 var t = BitConverter.GetBytes(header.DestModuleIONo);
-                buffer[4] = (byte)t[0];
-                buffer[5] = (byte)t[1];
+                buffer[4] = t[0];
+                buffer[5] = t[1];
                 buffer[6] = header.DestModuleStationNo;
                 var l = BitConverter.GetBytes(header.DataLength);
-                buffer[7] = (byte)l[0];
-                buffer[8] = (byte)l[1];
+                buffer[7] = l[0];
+                buffer[8] = l[1];
             }
             else if (header.FrameType == eProtocolType.Mitsubishi_4E)
             {
@@ -102,12 +102,12 @@ namespace Calmefen.Common.Communication.PLC
                 buffer[6] = header.NetworkNo;
                 buffer[7] = header.PCNo;
                 var t = BitConverter.GetBytes(header.DestModuleIONo);
-                buffer[8] = (byte)t[0];
-                buffer[9] = (byte)t[1];
+                buffer[8] = t[0];
+                buffer[9] = t[1];
                 buffer[10] = header.DestModuleStationNo;
                 var l = BitConverter.GetBytes(header.DataLength);
-                buffer[11] = (byte)l[0];
-                buffer[12] = (byte)l[1];
+                buffer[11] = l[0];
+                buffer[12] = l[1];
             }
             return buffer;
         }

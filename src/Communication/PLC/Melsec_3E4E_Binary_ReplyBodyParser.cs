@@ -63,16 +63,16 @@ namespace Calmefen.Common.Communication.PLC
                 buffer[2] = body.ErrorInfo.NetworkNo;
                 buffer[3] = body.ErrorInfo.PCNo;
                 var t = BitConverter.GetBytes(body.ErrorInfo.DestModuleIONo);
-                buffer[4] = (byte)t[0];
-                buffer[5] = (byte)t[1];
+                buffer[4] = t[0];
+                buffer[5] = t[1];
                 buffer[6] = body.ErrorInfo.DestModuleStationNo;
 
                 var c = BitConverter.GetBytes(body.ErrorInfo.Command);
-                buffer[7] = (byte)c[0];
-                buffer[8] = (byte)c[1];
+                buffer[7] = c[0];
+                buffer[8] = c[1];
                 var sc = BitConverter.GetBytes(body.ErrorInfo.SubCommand);
-                buffer[9] = (byte)sc[0];
-                buffer[10] = (byte)sc[1];
+                buffer[9] = sc[0];
+                buffer[10] = sc[1];
             }
             else
             {

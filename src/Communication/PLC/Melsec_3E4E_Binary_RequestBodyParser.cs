@@ -35,16 +35,16 @@ namespace Calmefen.Common.Communication.PLC
             byte[] buffer = new byte[body.DataBlocks.Length + 6];
 
             var t = BitConverter.GetBytes(body.CpuMonitoringTimer);
-            buffer[0] = (byte)t[0];
-            buffer[1] = (byte)t[1];
+            buffer[0] = t[0];
+            buffer[1] = t[1];
 
             var c = BitConverter.GetBytes(body.Command);
-            buffer[2] = (byte)c[0];
-            buffer[3] = (byte)c[1];
+            buffer[2] = c[0];
+            buffer[3] = c[1];
 
             var sc = BitConverter.GetBytes(body.SubCommand);
-            buffer[4] = (byte)sc[0];
-            buffer[5] = (byte)sc[1];
+            buffer[4] = sc[0];
+            buffer[5] = sc[1];
 
             Array.Copy(body.DataBlocks, 0, buffer, 6, body.DataBlocks.Length);
             return buffer;
