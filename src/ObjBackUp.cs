@@ -60,7 +60,7 @@ namespace Calmefen.Common
             BinaryFormatter bf = new BinaryFormatter();
             ms.Write(arrBytes, 0, arrBytes.Length);
             ms.Seek(0, SeekOrigin.Begin);
-            Object obj = (Object)bf.Deserialize(ms);
+            Object obj = bf.Deserialize(ms);
             return obj;
         }
     }

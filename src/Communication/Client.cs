@@ -220,7 +220,7 @@ namespace Calmefen.Common.Communication
 					// The limit covers the whole body, not each read.
 					if (Environment.TickCount - tickCount > Timeout)
 					{
-						raiseLogEvent(String.Format("ERROR: Receive timeout occurred"));
+						raiseLogEvent("ERROR: Receive timeout occurred");
 						processDisconnect();
 						return;
 					}

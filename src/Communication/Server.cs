@@ -153,10 +153,8 @@ namespace Calmefen.Common.Communication
             }
         }
 
-        private bool _Send(object clientObj, byte[] data, int length)
+        private bool _Send(TcpClient client, byte[] data, int length)
         {
-            TcpClient client = clientObj as TcpClient;
-
             if (client == null)
                 return false;
 
