@@ -7,7 +7,7 @@ namespace Calmefen.Common
 {
     class TestClass
     {
-        public List<string> GetMathodList(FileInfo assemblyLocation)
+        public List<string> GetMethodList(FileInfo assemblyLocation)
         {
             // A separate domain is used so the assemblies it loads can be released by unloading
             // it.

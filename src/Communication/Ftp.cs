@@ -135,14 +135,14 @@ namespace Calmefen.Common.Communication
             return GetDirectoryName(path);
         }
 
-        private string GetFtpMessage(FtpWebResponse reponse)
+        private string GetFtpMessage(FtpWebResponse response)
         {
-            if (reponse != null)
+            if (response != null)
             {
                 return string.Format("URI={0}, StateCode={1}, Desc={2}", new object[]{
-                    (reponse.ResponseUri != null) ? reponse.ResponseUri.ToString() : "",
-                    (reponse.StatusCode).ToString(),
-                    (reponse.StatusDescription != null) ? reponse.StatusDescription : ""
+                    (response.ResponseUri != null) ? response.ResponseUri.ToString() : "",
+                    (response.StatusCode).ToString(),
+                    (response.StatusDescription != null) ? response.StatusDescription : ""
                 });
             }
 

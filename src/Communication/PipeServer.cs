@@ -143,7 +143,7 @@ namespace Calmefen.Common.Communication
         void doWork()
         {
             NamedPipeServerStream client = null;
-            AsyncIOObject ns = null;
+            AsyncIOObject state = null;
             while (true)
             {
                 try
@@ -164,14 +164,14 @@ namespace Calmefen.Common.Communication
                         catch { }
                     }
 
-                    ns = new AsyncIOObject();
-                    ns.Buffer = new byte[4];
-                    ns.Stream = client;
+                    state = new AsyncIOObject();
+                    state.Buffer = new byte[4];
+                    state.Stream = client;
 
                     if (client.CanTimeout) client.ReadTimeout = System.Threading.Timeout.Infinite;
                     // Reading continues asynchronously so this loop can go back to waiting for the
                     // next client.
-                    client.BeginRead(ns.Buffer, 0, 4, readHeaderCallback, ns);
+                    client.BeginRead(state.Buffer, 0, 4, readHeaderCallback, state);
                 }
                 catch (ThreadAbortException) { }
                 catch (Exception ex)
@@ -187,39 +187,39 @@ namespace Calmefen.Common.Communication
 
         void readHeaderCallback(IAsyncResult ar)
         {
-            AsyncIOObject ns = null;
+            AsyncIOObject state = null;
             try
             {
-                ns = (AsyncIOObject)ar.AsyncState;
-                Stream stream = ns.Stream;
+                state = (AsyncIOObject)ar.AsyncState;
+                Stream stream = state.Stream;
                 int rLength = stream.EndRead(ar);
                 // A read of 0 bytes means the client closed the pipe. One to three bytes also
                 // disconnect, because a partial header is not reassembled.
                 if (rLength < 4)
                 {
-                    processDisconnect(ns.Stream);
+                    processDisconnect(state.Stream);
                     return;
                 }
 
                 if (rLength > 4)
                 {
-                    raiseLogEvent(string.Format("ERROR: [{0}] This received data is over header length limit. Len={1}", ns.Stream.ToString(), rLength));
+                    raiseLogEvent(string.Format("ERROR: [{0}] This received data is over header length limit. Len={1}", state.Stream.ToString(), rLength));
                 }
 
-                int readLength = BitConverter.ToInt32(ns.Buffer, 0);
+                int readLength = BitConverter.ToInt32(state.Buffer, 0);
                 // The body is read synchronously inside the callback, and the next header read is
                 // issued only afterwards, so a client's messages are handled in order.
-                readBody(ns.Stream, readLength);
+                readBody(state.Stream, readLength);
 
                 if (stream.CanTimeout) stream.ReadTimeout = System.Threading.Timeout.Infinite;
-                stream.BeginRead(ns.Buffer, 0, 4, readHeaderCallback, ns);
+                stream.BeginRead(state.Buffer, 0, 4, readHeaderCallback, state);
             }
             catch (ObjectDisposedException) { }
             catch (InvalidOperationException) { }
             catch (Exception ex)
             {
-                raiseLogEvent(string.Format("ERROR: [{0}] {1}", ns.Stream.ToString(), ex.Message));
-                processDisconnect(ns.Stream);
+                raiseLogEvent(string.Format("ERROR: [{0}] {1}", state.Stream.ToString(), ex.Message));
+                processDisconnect(state.Stream);
             }
         }
 

@@ -67,7 +67,7 @@ namespace Calmefen.Common.Logging
                 LogTime = DateTime.Now,
                 LogMessage = text,
                 Ex = e,
-                Fuction = function
+                Function = function
             };
 
 
@@ -85,7 +85,7 @@ namespace Calmefen.Common.Logging
             public DateTime LogTime;
             public string LogMessage = "";
             public Exception Ex = null;
-            public LogFuction Fuction = null;
+            public LogFuction Function = null;
 
             public bool IsXml = false;
             public string XmlMessage = "";
@@ -117,11 +117,11 @@ namespace Calmefen.Common.Logging
                         {
                             // An entry with a null delegate throws here; the catch logs it and the
                             // rest of the queue is handled on the next pass.
-                            log.Fuction(log.LogTime.ToString("MM-dd HH:mm:ss.ffff ") + log.LogMessage + "\r\n" + this.Beautify(log.XmlMessage), log.Ex);
+                            log.Function(log.LogTime.ToString("MM-dd HH:mm:ss.ffff ") + log.LogMessage + "\r\n" + this.Beautify(log.XmlMessage), log.Ex);
                         }
                         else
                         {
-                            log.Fuction(log.LogTime.ToString("MM-dd HH:mm:ss.ffff ") + log.LogMessage, log.Ex);
+                            log.Function(log.LogTime.ToString("MM-dd HH:mm:ss.ffff ") + log.LogMessage, log.Ex);
                         }
 
                     }

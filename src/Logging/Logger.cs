@@ -69,9 +69,9 @@ namespace Calmefen.Common.Logging
             }
             // IsHourly and MaxDays are captured here, so they must be set before the first message
             // for a category.
-            var _newlogger = Calmefen.Common.Logging.LogManager.GetNewLogger(category.ToString(), dirName, fileName, IsHourly, MaxDays);
-            m_LoggerList.Add(category, _newlogger);
-            return _newlogger;
+            var newLogger = Calmefen.Common.Logging.LogManager.GetNewLogger(category.ToString(), dirName, fileName, IsHourly, MaxDays);
+            m_LoggerList.Add(category, newLogger);
+            return newLogger;
         }
 
         public void Debug(object category, string message)

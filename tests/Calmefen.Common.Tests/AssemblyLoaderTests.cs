@@ -29,9 +29,9 @@ namespace Calmefen.Common.Tests
         });
 
         [Fact]
-        public void GetMathodList_ListsPublicMethodsOfTheAssemblyTypes()
+        public void GetMethodList_ListsPublicMethodsOfTheAssemblyTypes()
         {
-            var names = new TestClass().GetMathodList(new FileInfo(driverPath.Value));
+            var names = new TestClass().GetMethodList(new FileInfo(driverPath.Value));
 
             Assert.Contains("OpenPort", names);
             Assert.Contains("get_Port", names);
